@@ -483,7 +483,7 @@ namespace WebpageUploader
 
             #endregion Try To Open Com
             Boolean r = true;
-            if(Communication.Configuration.Current.ComMode == Communication.ComModeType.BACnet)
+            if(Communication.Configuration.Current.ComMode == Communication.ComModeType.BACnetIP)
             {
                 // Each marked device is addressed and uploaded in turn. Only the last device's
                 // result decides whether the success message is shown.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Communication;
@@ -17,17 +16,6 @@ namespace Tests
     public class UploaderTests : Harness
     {
         static readonly String[] finished = { "Information: Webpage upload finished." };
-
-        [Test]
-        public void UploadFromTheWindow()
-        {
-            Int32 port = NextPort();
-            String image = Device("tcp-listen", "127.0.0.1:" + port);
-            Configure(new CurrentConfiguration { ComMode = ComModeType.TCPUDP, TCPUDPMode = TCPUDPModeType.TCP_Client, Port = port });
-            String site = Site("ELP12");
-            Assert.That(Drive(null, Upload(site)), Is.EqualTo(finished));
-            FileAssert.AreEqual(Path.Combine(site, "webpage.mcw"), image);
-        }
 
         [Test]
         public void UploadStartedByAQuotedFolderArgument()
@@ -42,11 +30,15 @@ namespace Tests
             FileAssert.AreEqual(Path.Combine(site, "webpage.mcw"), image);
         }
 
+        /// <summary>
+        /// The path typed and UPLOAD pressed, over each link mode.
+        /// </summary>
+        [TestCase(ComModeType.TCPUDP, TCPUDPModeType.TCP_Client, "tcp-listen")]
         [TestCase(ComModeType.Serial, TCPUDPModeType.TCP_Client, "serial")]
         [TestCase(ComModeType.TCPUDP, TCPUDPModeType.TCP_Server, "tcp-connect")]
         [TestCase(ComModeType.TCPUDP, TCPUDPModeType.UDP, "udp")]
         [TestCase(ComModeType.Passive, TCPUDPModeType.TCP_Client, "tcp-connect")]
-        public void UploadOverEachLink(ComModeType mode, TCPUDPModeType tcpudp, String deviceMode)
+        public void UploadFromTheWindow(ComModeType mode, TCPUDPModeType tcpudp, String deviceMode)
         {
             Int32 port = NextPort();
             CurrentConfiguration configuration = new CurrentConfiguration { ComMode = mode, TCPUDPMode = tcpudp, Port = port, BaudRate = 115200 };
@@ -119,25 +111,29 @@ namespace Tests
         public void ImageLayout()
         {
             String longName = new String('n', 40);
-            File.WriteAllBytes(Path.Combine(work, "a.htm"), Enumerable.Repeat((Byte)'a', 100).ToArray());
-            File.WriteAllBytes(Path.Combine(work, longName), Enumerable.Repeat((Byte)'b', 50).ToArray());
+            Byte[] a = Enumerable.Repeat((Byte)'a', 100).ToArray(), b = Enumerable.Repeat((Byte)'b', 50).ToArray();
+            File.WriteAllBytes(Path.Combine(work, "a.htm"), a);
+            File.WriteAllBytes(Path.Combine(work, longName), b);
             File.WriteAllText(Path.Combine(work, "webpage.inf"), "ELP12\r\na.htm\r\n" + new String('0', 32) + "\r\n" + longName + "\r\n" + new String('f', 32) + "\r\n");
             using (MainForm form = new MainForm(null))
             {
                 Get<TextBox>(form, "textBoxPath").Text = work + "\\";
                 typeof(MainForm).GetMethod("prepareFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
             }
-            Byte[] image = File.ReadAllBytes(Path.Combine(work, "webpage.mcw"));
-            Assert.That(image.Length, Is.EqualTo(1 + 80 + 150));
-            Assert.That(image[0], Is.EqualTo(2));
-            Assert.That(Encoding.ASCII.GetString(image, 1, 32), Is.EqualTo("a.htm".PadRight(32, '\0')));
-            Assert.That(BitConverter.ToUInt32(image, 33), Is.EqualTo(80));
-            Assert.That(BitConverter.ToUInt32(image, 37), Is.EqualTo(100));
-            Assert.That(Encoding.ASCII.GetString(image, 41, 32), Is.EqualTo(longName.Substring(0, 32)));
-            Assert.That(BitConverter.ToUInt32(image, 73), Is.EqualTo(140));
-            Assert.That(BitConverter.ToUInt32(image, 77), Is.EqualTo(50));
-            Assert.That(image.Skip(1 + 80).Take(100), Is.All.EqualTo((Byte)'a'));
-            Assert.That(image.Skip(41 + 140), Is.All.EqualTo((Byte)'b'));
+            // The count, then per file 32 name bytes, the offset from its header and the length,
+            // then the data.
+            MemoryStream expected = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(expected);
+            writer.Write((Byte)2);
+            writer.Write("a.htm".PadRight(32, '\0').ToCharArray());
+            writer.Write(80u);
+            writer.Write(100u);
+            writer.Write(longName.Substring(0, 32).ToCharArray());
+            writer.Write(140u);
+            writer.Write(50u);
+            writer.Write(a);
+            writer.Write(b);
+            Assert.That(File.ReadAllBytes(Path.Combine(work, "webpage.mcw")), Is.EqualTo(expected.ToArray()));
         }
 
         [Test]

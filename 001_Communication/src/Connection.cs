@@ -194,8 +194,8 @@ namespace Communication
                     else
                     {
                         Fill(raw, 0, 6);
-                        Fill(raw, 6, raw[4] << 8 | raw[5]);
                         n = 6 + (raw[4] << 8 | raw[5]);
+                        Fill(raw, 6, n - 6);
                     }
                     len = raw[4] << 8 | raw[5];
                     if (n < 6 || raw[2] != 0 || raw[3] != 0 || len != n - 6) return 0;

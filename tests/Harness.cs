@@ -141,7 +141,8 @@ namespace Tests
         /// <summary>
         /// Runs MainForm(args) as Program.Main does, on an STA thread. Every 100 ms, a message box
         /// that is open is read ("caption: text") and closed after tick(form) ran; else a form
-        /// still open after a message is closed. Returns the messages once the form is gone.
+        /// still open after a message, with its worker done, is closed. Returns the messages once
+        /// the form is gone.
         /// </summary>
         protected static List<String> Drive(String[] args, Action<MainForm> tick)
         {
@@ -167,7 +168,8 @@ namespace Tests
                             messages.Add(open.Text + ": " + text.GetValue(open));
                             open.Close();
                         }
-                        if (!shown && messages.Count > 0) form.Close();
+                        Thread worker = Get<Thread>(form, "thread");
+                        if (!shown && messages.Count > 0 && (worker == null || !worker.IsAlive)) form.Close();
                     };
                     timer.Start();
                     Application.Run(form);

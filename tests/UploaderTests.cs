@@ -1,10 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
 using Communication;
@@ -85,6 +88,9 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A marked device that doesn't answer, first, leaves the link open for the others.
+        /// </summary>
         [Test]
         public void BACnetUploadsToEachMarkedDevice()
         {
@@ -93,12 +99,13 @@ namespace Tests
                 Device("bacnet", "127.0.0.2:5"), Device("bacnet", "127.0.0.3:6"), Device("bacnet", "127.0.0.4:7")
             };
             CurrentConfiguration configuration = new CurrentConfiguration { ComMode = ComModeType.BACnetIP, Network = 12 };
+            configuration.Devices.Add(new DeviceCom { Marked = true, Address = 8, IP = "127.0.0.5" });
             configuration.Devices.Add(new DeviceCom { Marked = true, Address = 5, IP = "127.0.0.2" });
             configuration.Devices.Add(new DeviceCom { Marked = true, Address = 6, IP = "127.0.0.3" });
             configuration.Devices.Add(new DeviceCom { Marked = false, Address = 7, IP = "127.0.0.4" });
             Configure(configuration);
             String site = Site("ELP12");
-            Assert.That(Drive(null, Upload(site)), Is.EqualTo(finished));
+            Assert.That(Drive(null, Upload(site)), Is.EqualTo(new[] { "Error: Can't connect to device!" }.Concat(finished)));
             FileAssert.AreEqual(Path.Combine(site, "webpage.mcw"), images[0]);
             FileAssert.AreEqual(Path.Combine(site, "webpage.mcw"), images[1]);
             FileAssert.DoesNotExist(images[2]);
@@ -153,6 +160,9 @@ namespace Tests
             FileAssert.DoesNotExist(file);
             Assert.Throws<FileNotFoundException>(() => Configuration.readConfiguration(file));
             Assert.That(Configuration.Current.Port, Is.EqualTo(new CurrentConfiguration().Port));
+            // A file that holds another type is refused before that type is made.
+            using (FileStream stream = File.Create(file)) new BinaryFormatter().Serialize(stream, new Hashtable());
+            Assert.Throws<SerializationException>(() => Configuration.readConfiguration(file));
         }
 
         [Test]

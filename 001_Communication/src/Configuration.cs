@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
@@ -30,6 +31,7 @@ namespace Communication
 			{
 				StreamRead = File.OpenRead(filename);
 				BinaryFormatter Formatter = new BinaryFormatter();
+				Formatter.Binder = new ConfigurationBinder();
 				Current = (CurrentConfiguration)Formatter.Deserialize(StreamRead);
 				StreamRead.Close();
 			}
@@ -52,7 +54,7 @@ namespace Communication
 			Stream StreamWrite = null;
 			try
 			{
-				StreamWrite = File.Open(filename, FileMode.OpenOrCreate);
+				StreamWrite = File.Open(filename, FileMode.Create);
                 BinaryFormatter Formatter = new BinaryFormatter();
 				Formatter.Serialize(StreamWrite, Configuration.Current);
                 StreamWrite.Close();
@@ -83,4 +85,20 @@ namespace Communication
 
 		}
 	}	
+
+	/// <summary>
+	/// Lets a configuration file make only the types that a configuration holds
+	/// </summary>
+	class ConfigurationBinder : SerializationBinder
+	{
+		static readonly Type[] allowed = { typeof(CurrentConfiguration), typeof(ComModeType), typeof(TCPUDPModeType),
+			typeof(List<DeviceCom>), typeof(DeviceCom) };
+
+		public override Type BindToType(String assemblyName, String typeName)
+		{
+			foreach (Type type in allowed)
+				if (type.FullName == typeName) return type;
+			throw new SerializationException("Not a configuration type: " + typeName);
+		}
+	}
 }

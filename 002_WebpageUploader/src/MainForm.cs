@@ -269,7 +269,8 @@ namespace WebpageUploader
             } while (i > 0 && i < 3);
             if (i > 0)
             {
-                Communication.Connection.Close(); Invoke(showMessageInvoke, new Object[] { "Can't connect to device!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error }); return false;
+                if (Communication.Configuration.Current.ComMode != Communication.ComModeType.BACnetIP) Communication.Connection.Close();
+                Invoke(showMessageInvoke, new Object[] { "Can't connect to device!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error }); return false;
             }
             deviceName = "";
             // The name is bytes 7..17, at most 11 characters, and ends at the first 0 or 0xFF.
@@ -329,6 +330,8 @@ namespace WebpageUploader
             catch (Exception ex)
             {
                 if (fs != null) fs.Close();
+                if (!(ex is System.Threading.ThreadAbortException))
+                    Invoke(showMessageInvoke, new Object[] { ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error });
                 return false;
             }
             return true;
@@ -344,7 +347,7 @@ namespace WebpageUploader
         private void prepareFile()
         {
             System.Collections.ArrayList arL = new System.Collections.ArrayList();
-            StreamReader sr;
+            StreamReader sr = null;
             try
             {
                 sr = new StreamReader(textBoxPath.Text + "webpage.inf");
@@ -376,6 +379,7 @@ namespace WebpageUploader
             }
             catch (Exception ex)
             {
+                if (sr != null) sr.Close();
                 throw new Exception("Can't find inf file");
             }
             FileStream fsw;
@@ -395,9 +399,11 @@ namespace WebpageUploader
             foreach (String fileName in arL)
             {
                 FileInfo fi = null;
+                Int64 length;
                 try
                 {
                     fi = new FileInfo(textBoxPath.Text + fileName);
+                    length = fi.Length;
                 }
                 catch (Exception ex)
                 {
@@ -420,11 +426,11 @@ namespace WebpageUploader
                 fsw.WriteByte((Byte)(off >> 16));
                 fsw.WriteByte((Byte)(off >> 24));
 
-                fsw.WriteByte((Byte)fi.Length);
-                fsw.WriteByte((Byte)(fi.Length >> 8));
-                fsw.WriteByte((Byte)(fi.Length >> 16));
-                fsw.WriteByte((Byte)(fi.Length >> 24));
-                off += (UInt32)fi.Length;
+                fsw.WriteByte((Byte)length);
+                fsw.WriteByte((Byte)(length >> 8));
+                fsw.WriteByte((Byte)(length >> 16));
+                fsw.WriteByte((Byte)(length >> 24));
+                off += (UInt32)length;
                 off -= 40;
             }
             foreach (String fileName in arL)
@@ -433,7 +439,7 @@ namespace WebpageUploader
                 Int32 bt;
                 try
                 {
-                    fs = new FileStream(textBoxPath.Text + fileName, FileMode.Open);
+                    fs = new FileStream(textBoxPath.Text + fileName, FileMode.Open, FileAccess.Read);
                     FileInfo fi = new FileInfo(textBoxPath.Text + fileName);
                     while ((bt = fs.ReadByte()) > -1)
                         fsw.WriteByte((Byte)bt);

@@ -187,7 +187,7 @@ namespace WebpageUploader
                     srt[5] = (byte)(index >> 24);
 
                     Int32 c = fs.Read(srt, 6, 256);
-                    Int32 cnt = 6 + (UInt16)c;
+                    Int32 cnt = 6 + c;
 
                     l += c;
                     j = 0;
@@ -219,7 +219,7 @@ namespace WebpageUploader
                     index += 0x100;
 
                     // Percent of bytes sent, e.g. 512 of 2048 gives 25.
-                    Invoke(showProgressInvoke, new Object[] { (Int32)((Double)l * 100 / ((Double)fi.Length)) });
+                    Invoke(showProgressInvoke, new Object[] { (Int32)((Double)l * 100 / fi.Length) });
                 }
                 fs.Close();
                 // A complete pass resets the retry counter, which ends the outer loop.
@@ -283,7 +283,6 @@ namespace WebpageUploader
             {
                 Invoke(showMessageInvoke, new Object[] { "Device name is empty.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error }); return false;
             }
-            FileStream fs = null;
             try
             {
                 String s = "";
@@ -312,7 +311,7 @@ namespace WebpageUploader
                     && Communication.Configuration.Current.ComMode != Communication.ComModeType.Passive)
                     Communication.Connection.SetInterval(5);
 
-                Invoke(showProgressInvoke, new Object[] { (Int32)0 });
+                Invoke(showProgressInvoke, new Object[] { 0 });
 
                 Invoke(setLabelInvoke, new Object[] { "Webpage uploading..." });
                 Invoke(updateLogInvoke, new Object[] { "Webpage uploading...\r\n" });
@@ -329,7 +328,6 @@ namespace WebpageUploader
             }
             catch (Exception ex)
             {
-                if (fs != null) fs.Close();
                 if (!(ex is System.Threading.ThreadAbortException))
                     Invoke(showMessageInvoke, new Object[] { ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error });
                 return false;
@@ -440,7 +438,6 @@ namespace WebpageUploader
                 try
                 {
                     fs = new FileStream(textBoxPath.Text + fileName, FileMode.Open, FileAccess.Read);
-                    FileInfo fi = new FileInfo(textBoxPath.Text + fileName);
                     while ((bt = fs.ReadByte()) > -1)
                         fsw.WriteByte((Byte)bt);
                     fs.Close();

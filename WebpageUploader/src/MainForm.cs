@@ -171,22 +171,22 @@ namespace WebpageUploader
                 }
                 if (fi.Length == 0) { fs.Close(); return 1; }
                 byte[] buf = new byte[2048];
-                byte[] srt = new byte[2048];
+                byte[] frame = new byte[2048];
 
                 Int32 l = 0;
                 UInt32 index = 0;
                 Int32 j = 0;
                 while (l < fi.Length)
                 {
-                    srt[0] = Communication.Configuration.Current.DeviceAddr;
-                    srt[1] = 0x4a;
+                    frame[0] = Communication.Configuration.Current.DeviceAddr;
+                    frame[1] = 0x4a;
 
-                    srt[2] = (byte)index;
-                    srt[3] = (byte)(index >> 8);
-                    srt[4] = (byte)(index >> 16);
-                    srt[5] = (byte)(index >> 24);
+                    frame[2] = (byte)index;
+                    frame[3] = (byte)(index >> 8);
+                    frame[4] = (byte)(index >> 16);
+                    frame[5] = (byte)(index >> 24);
 
-                    Int32 c = fs.Read(srt, 6, 256);
+                    Int32 c = fs.Read(frame, 6, 256);
                     Int32 cnt = 6 + c;
 
                     l += c;
@@ -197,7 +197,7 @@ namespace WebpageUploader
                         // The last argument is the block number modulo 256. A reply counts only if
                         // its tag is 0 or equals that number, it is 6 bytes long, and it echoes
                         // 0x4a.
-                        Communication.Connection.Send(srt, cnt, (byte)(index >> 8));
+                        Communication.Connection.Send(frame, cnt, (byte)(index >> 8));
                         r = 0;
                         rl = Communication.Connection.Receive(ref buf, ref r);
                         if (r == 0 || r == (Byte)(index >> 8))
@@ -289,10 +289,10 @@ namespace WebpageUploader
                 try
                 {
                     StreamReader sr = new StreamReader(textBoxPath.Text + "webpage.inf");
-                    String sw = sr.ReadLine();
+                    String line = sr.ReadLine();
                     sr.Close();
-                    for (Int32 j = 0; j < sw.Length; j++)
-                        s += sw[j];
+                    for (Int32 j = 0; j < line.Length; j++)
+                        s += line[j];
                 }
                 catch (Exception ex)
                 {
@@ -412,10 +412,10 @@ namespace WebpageUploader
                 // non-ASCII characters lose their high bits.
                 Int32 strL = fileName.Length;
                 if (strL > 32) strL = 32;
-                Int32 wq = 0;
-                for (; wq < strL; wq++)
-                    fsw.WriteByte((Byte)fileName[wq]);
-                for (; wq < 32; wq++) fsw.WriteByte(0);
+                Int32 k = 0;
+                for (; k < strL; k++)
+                    fsw.WriteByte((Byte)fileName[k]);
+                for (; k < 32; k++) fsw.WriteByte(0);
                 // The offset is counted from the start of this entry's header. Two files of 100
                 // and 50 bytes have headers at 1 and 41 and offsets 80 and 140, so their data
                 // starts at 81 and 181.
